@@ -86,5 +86,7 @@ public enum TransportMode : byte
 {
     Auto = 0,
     Local = 1,
-    Internet = 2
+    Internet = 2,
+    LocalTcp = 3,
+    LocalQuic = 4
 }

@@ -18,17 +18,21 @@ public sealed class MdnsAdvertiser : IDisposable
     private readonly string _fingerprint;
     private readonly string _pcName;
     private readonly ILogger? _logger;
+    private readonly IPEndPoint _target;
     private UdpClient? _udp;
     private Timer? _timer;
     private bool _running;
 
-    public MdnsAdvertiser(int port, string deviceId, string fingerprint, string pcName, ILogger? logger = null)
+    /// <param name="target">Where announcements go; the mDNS group and port unless given.</param>
+    public MdnsAdvertiser(int port, string deviceId, string fingerprint, string pcName, ILogger? logger = null,
+        IPEndPoint? target = null)
     {
         _port = port;
         _deviceId = deviceId;
         _fingerprint = fingerprint;
         _pcName = pcName;
         _logger = logger;
+        _target = target ?? new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
     }
 
     public void Start()
@@ -59,8 +63,7 @@ public sealed class MdnsAdvertiser : IDisposable
             string hostname = _pcName.Replace(' ', '-') + ".local";
             string txt = $"id={_deviceId}&fp={_fingerprint}&pv=1&port={_port}";
             byte[] packet = BuildSimpleAnnouncement(hostname, txt);
-            var ep = new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
-            _udp.Send(packet, packet.Length, ep);
+            _udp.Send(packet, packet.Length, _target);
         }
         catch (Exception ex)
         {
@@ -91,6 +94,12 @@ public sealed class MdnsAdvertiser : IDisposable
         ms.WriteByte((byte)(_port >> 8));
         ms.WriteByte((byte)_port);
         WriteDnsName(ms, hostname);
+
+        // TXT record: device id, fingerprint, protocol version and port
+        byte[] txt = Encoding.UTF8.GetBytes(txtRecord);
+        WriteDnsName(ms, hostname + "._internetmouse._tcp.local");
+        ms.Write(new byte[] { 0, 0x10, 0, 1, 0, 0, 0, 120, 0, (byte)(txt.Length + 1), (byte)txt.Length }, 0, 11);
+        ms.Write(txt, 0, txt.Length);
 
         return ms.ToArray();
     }

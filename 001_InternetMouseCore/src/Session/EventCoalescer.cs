@@ -69,6 +69,6 @@ public sealed class EventCoalescer
 
     private void DequeueReady()
     {
-        while (_queue.Count > 0) MessageReady?.Invoke(_queue.Dequeue());
+        while (_queue.Count > 0 && MessageReady is { } ready) ready(_queue.Dequeue());
     }
 }

@@ -111,11 +111,14 @@ public sealed class RemoteSession : IDisposable
                 _logger?.LogInformation("Keyboard settings: mode={Mode} layout={Layout} device={Device}",
                     kb.Mode, kb.Layout, kb.DeviceLabel);
                 break;
+            case InputStateMessage state:
+                _inputState.ApplyInputState(state);
+                break;
             case ReleaseAllMessage:
                 _inputState.ReleaseAll();
                 break;
             case HeartbeatMessage:
-                _watchdog.RecordHeartbeat();
+                await SendHeartbeatAckAsync(ct);
                 break;
             case PingMessage ping:
                 await SendPongAsync(ping, ct);
@@ -152,8 +155,8 @@ public sealed class RemoteSession : IDisposable
         var accept = ProtocolCodec.Encode(new SessionAcceptMessage(
             SequenceNumber: 1,
             TimestampMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            PcAppVersion: "1.0.0-phase1",
-            PcHostname: Environment.MachineName));
+            WindowsAppVersion: "1.0.0-phase1",
+            PcName: Environment.MachineName));
         var enc = _cryptoSession.Encrypt(MessageType.SessionAccept, accept);
         await _channel.SendAsync(enc, ct);
         IsActive = true;
@@ -189,7 +192,7 @@ public sealed class RemoteSession : IDisposable
             SequenceNumber: ping.SequenceNumber + 1,
             TimestampMs: now,
             PingId: ping.PingId,
-            SentAtMs: now));
+            ServerTimestampMs: now));
         var enc = _cryptoSession.Encrypt(MessageType.Pong, pong);
         await _channel.SendAsync(enc, ct);
     }
