@@ -119,7 +119,7 @@ public static class VpsServerApp
             connections[self.Id] = self;
             try
             {
-                await RelayAsync(self, connections);
+                await RelayAsync(self, connections, app.Lifetime.ApplicationStopping);
             }
             catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
             {
@@ -139,7 +139,8 @@ public static class VpsServerApp
         return app;
     }
 
-    private static async Task RelayAsync(Connection self, ConcurrentDictionary<string, Connection> connections)
+    private static async Task RelayAsync(Connection self, ConcurrentDictionary<string, Connection> connections,
+        CancellationToken stopping)
     {
         var buffer = new byte[64 * 1024];
         while (true)
@@ -148,8 +149,12 @@ public static class VpsServerApp
             WebSocketReceiveResult result;
             do
             {
-                result = await self.Socket.ReceiveAsync(buffer, CancellationToken.None);
-                if (result.MessageType == WebSocketMessageType.Close) return;
+                result = await self.Socket.ReceiveAsync(buffer, stopping);
+                if (result.MessageType == WebSocketMessageType.Close)
+                {
+                    await self.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                    return;
+                }
                 message.Write(buffer, 0, result.Count);
             }
             while (!result.EndOfMessage);

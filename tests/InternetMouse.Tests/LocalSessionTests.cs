@@ -157,7 +157,7 @@ public sealed class LocalSessionTests : IAsyncLifetime
         Assert.True(packet.AsSpan().IndexOf((byte[])[0, 0, 0, 0, 0x22, 0x3D]) > 0); // SRV: priority, weight, port
     }
 
-    [DllImport("libc")]
+    [DllImport("libc.so.6")]
     private static extern int kill(int pid, int signal);
 
     [Fact]

@@ -154,7 +154,7 @@ static class SendInputLog
     [ModuleInitializer]
     internal static void PointTheStandInHere() => setenv("INTERNETMOUSE_SENDINPUT_LOG", LogPath, 1);
 
-    [DllImport("libc")]
+    [DllImport("libc.so.6")]
     private static extern int setenv(string name, string value, int overwrite);
 
     public static void Clear() => File.WriteAllText(LogPath, "");
