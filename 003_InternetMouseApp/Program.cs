@@ -62,9 +62,9 @@ if (Option("vps-url") is { } vpsUrl)
         ApiPrefix = Option("vps-api-prefix") ?? "",
         WebSocketPrefix = Option("vps-ws-prefix") ?? ""
     };
+    // The relay logs each StatusChanged ("VPS: ...") through the logger it is given.
     relay = new VpsRelayService(settings, new VpsApiClient(settings, loggerFactory.CreateLogger<VpsApiClient>()),
         identity, sessionManager, trustStore, loggerFactory.CreateLogger<VpsRelayService>());
-    relay.StatusChanged += (source, status) => logger.LogInformation("{Source} status: {Status}", source, status);
     relay.PhonePaired += device => logger.LogInformation("Phone paired: {Name} ({Fingerprint})",
         device.DisplayName, device.Fingerprint);
     await relay.StartAsync();
