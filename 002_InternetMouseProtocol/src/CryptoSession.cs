@@ -190,9 +190,15 @@ public sealed class CryptoSession : IDisposable
         return nonce;
     }
 
-    /// <summary>Resets send sequence for a new session on the same connection.</summary>
+    /// <summary>
+    /// Resets send sequence before anything is sent. Once a frame has gone out, a new session on the
+    /// same connection derives a new CryptoSession, since reusing a sequence number reuses its GCM
+    /// nonce under this key.
+    /// </summary>
     public void ResetSendSequence()
     {
+        if (Interlocked.Read(ref _sendSequence) > 0)
+            throw new InvalidOperationException("Frames were already sent under this key; derive a new session.");
         Interlocked.Exchange(ref _sendSequence, 0);
     }
 

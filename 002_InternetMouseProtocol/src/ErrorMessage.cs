@@ -1,11 +1,14 @@
+using MessagePack;
+
 namespace InternetMouse.Protocol;
 
 /// <summary>
 /// Error notification message.
 /// </summary>
+[MessagePackObject]
 public sealed record ErrorMessage(
     long SequenceNumber,
     long TimestampMs,
-    ErrorCode ErrorCode,
-    string Message
+    [property: Key(3)] ErrorCode ErrorCode,
+    [property: Key(4)] string Message
 ) : ProtocolMessage(MessageType.Error, SequenceNumber, TimestampMs);

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using InternetMouse.Core.Input;
 using InternetMouse.Core.Security;
 using InternetMouse.Core.Session;
@@ -10,7 +11,7 @@ public class CoreTests
     [Fact]
     public void Trust_store_keeps_devices_encrypted_on_disk()
     {
-        var path = Path.GetTempFileName();
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "trusted_devices.dat");
         var store = new DpapiTrustStore(path);
         TrustedDevice Device(string id, string fingerprint, DateTime pairedAt) =>
             new() { DeviceId = id, DisplayName = id, Fingerprint = fingerprint, PublicKey = [1], PairedAt = pairedAt };
@@ -32,6 +33,12 @@ public class CoreTests
         store.AddDevice(Device("c", "cccc", DateTime.UtcNow));
         store.Clear();
         Assert.Empty(store.LoadAll());
+
+        // A store that can't be read is not overwritten by a change.
+        File.WriteAllBytes(path, [1, 2, 3]);
+        Assert.Empty(store.LoadAll());
+        Assert.ThrowsAny<CryptographicException>(() => store.AddDevice(Device("d", "dddd", DateTime.UtcNow)));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(path));
     }
 
     [Fact]
@@ -71,6 +78,14 @@ public class CoreTests
         coalescer.Enqueue(new MouseMoveMessage(4, 0, 1, 1));
         await Phone.Eventually(() => ready.Count == 3);
         Assert.Equal(new MouseMoveMessage(4, 0, 1, 1), ready[2]);
+
+        // Steady moves, each within the window of the one before, still go out every window.
+        for (var i = 0; i < 20; i++)
+        {
+            coalescer.Enqueue(new MouseMoveMessage(5 + i, 0, 1, 0));
+            await Task.Delay(20);
+        }
+        Assert.True(ready.Count >= 5);
 
         // With no one taking messages the queue fills; the next message then drops the moves.
         var full = new EventCoalescer();

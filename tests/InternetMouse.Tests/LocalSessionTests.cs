@@ -14,7 +14,7 @@ namespace InternetMouse.Tests;
 /// <summary>LocalWebSocketServer handing phones to SessionManager, joined as the program joins them.</summary>
 public sealed class LocalSessionTests : IAsyncLifetime
 {
-    private readonly DpapiTrustStore _trustStore = new(Path.GetTempFileName());
+    private readonly DpapiTrustStore _trustStore = new(Path.Combine(Directory.CreateTempSubdirectory().FullName, "trusted_devices.dat"));
     private readonly SessionManager _manager;
     private readonly LocalWebSocketServer _server = new(Phone.FreePort());
 
@@ -108,6 +108,8 @@ public sealed class LocalSessionTests : IAsyncLifetime
     [Fact]
     public async Task Second_phone_is_refused_while_one_is_active_and_the_user_can_disconnect_it()
     {
+        var activations = 0;
+        _manager.SessionActivated += _ => activations++;
         var first = await StartPhoneAsync();
         var second = await Phone.ConnectAsync(_server.Port);
         Assert.True(await second.IsClosedAsync());
@@ -115,6 +117,14 @@ public sealed class LocalSessionTests : IAsyncLifetime
         _manager.DisconnectActiveSession();
         Assert.True(await first.IsClosedAsync());
         Assert.False(_manager.HasActiveSession);
+
+        // A phone that gives the trusted phone's fingerprint with a key of its own gets no session.
+        var impostor = await Phone.ConnectAsync(_server.Port);
+        await impostor.Channel.ReceiveAsync(Phone.Timeout);
+        await impostor.Channel.SendAsync(ProtocolCodec.Encode(new SessionResponseMessage(0, Phone.Now, first.Identity.DeviceId,
+            impostor.Identity.ExportPublicKeyForEcdh(), first.Identity.Fingerprint, 1, CryptoSession.GenerateNonce())), Phone.Timeout);
+        Assert.True(await impostor.IsClosedAsync());
+        Assert.Equal(1, activations);
     }
 
     [Fact]
@@ -152,9 +162,21 @@ public sealed class LocalSessionTests : IAsyncLifetime
         advertiser.Start();
 
         var packet = (await listener.ReceiveAsync(Phone.Timeout)).Buffer;
-        Assert.Contains("My-PC", Encoding.UTF8.GetString(packet));
-        Assert.Contains("id=device-1&fp=abcd&pv=1&port=8765", Encoding.UTF8.GetString(packet));
-        Assert.True(packet.AsSpan().IndexOf((byte[])[0, 0, 0, 0, 0x22, 0x3D]) > 0); // SRV: priority, weight, port
+        Assert.Equal([0, 0, 0, 3], packet[4..8]); // no question, 3 answers
+        var at = 12;
+        var rdata = new List<byte[]>(); // each answer's rdata, as long as its rdlength says
+        for (var i = 0; i < 3; i++)
+        {
+            while (packet[at] != 0) at += packet[at] + 1;
+            var length = packet[at + 9] << 8 | packet[at + 10];
+            at += 11;
+            rdata.Add(packet[at..(at += length)]);
+        }
+        Assert.Equal(packet.Length, at);
+        byte[] host = [5, .. "My-PC"u8, 5, .. "local"u8, 0];
+        Assert.Equal([.. host[..^1], 14, .. "_internetmouse"u8, 4, .. "_tcp"u8, 5, .. "local"u8, 0], rdata[0]); // PTR
+        Assert.Equal([0, 0, 0, 0, 0x22, 0x3D, .. host], rdata[1]); // SRV: priority, weight, port, target
+        Assert.Equal("id=device-1&fp=abcd&pv=1&port=8765", Encoding.UTF8.GetString(rdata[2][1..]));
     }
 
     [DllImport("libc.so.6")]

@@ -76,6 +76,9 @@ public class ProtocolTests
         tampered[^1] ^= 1;
         Assert.Null(phoneSession.Decrypt(tampered));
         Assert.Null(foreign.Decrypt(pcSession.Encrypt(MessageType.Ping, [5])));
+
+        // Once frames have gone out, the send sequence can't restart under the same key.
+        Assert.Throws<InvalidOperationException>(pcSession.ResetSendSequence);
     }
 
     [Fact]

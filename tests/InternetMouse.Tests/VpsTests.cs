@@ -21,7 +21,7 @@ public sealed class VpsTests : IAsyncLifetime
     private readonly WebApplication _vps = VpsServerApp.Create(
         ["--urls", "http://127.0.0.1:0", "--IceServers:0:urls:0=stun:127.0.0.1:3478"]);
     private readonly DeviceIdentity _identity = DeviceIdentity.GenerateNew();
-    private readonly DpapiTrustStore _trustStore = new(Path.GetTempFileName());
+    private readonly DpapiTrustStore _trustStore = new(Path.Combine(Directory.CreateTempSubdirectory().FullName, "trusted_devices.dat"));
     private readonly ConcurrentQueue<string> _statuses = new();
     private SessionManager _manager = null!;
     private VpsSettings _settings = null!;

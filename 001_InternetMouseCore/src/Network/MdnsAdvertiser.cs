@@ -71,25 +71,26 @@ public sealed class MdnsAdvertiser : IDisposable
         }
     }
 
-    /// <summary>Simplified mDNS packet (PTR + SRV).</summary>
+    /// <summary>Simplified mDNS packet (PTR + SRV + TXT).</summary>
     private byte[] BuildSimpleAnnouncement(string hostname, string txtRecord)
     {
         using var ms = new MemoryStream();
 
-        // DNS header (12 bytes): response flags, 1 question, 1 answer
-        ms.Write(new byte[] { 0, 0, 0x84, 0, 0, 1, 0, 1, 0, 0, 0, 0 }, 0, 12);
+        // DNS header (12 bytes): response flags, no question, 3 answers (PTR, SRV, TXT)
+        ms.Write(new byte[] { 0, 0, 0x84, 0, 0, 0, 0, 3, 0, 0, 0, 0 }, 0, 12);
 
         WriteDnsName(ms, ServiceType);
         ms.Write(new byte[] { 0, 0x0C, 0, 1 }, 0, 4); // PTR, IN
         ms.Write(new byte[] { 0, 0, 0, 120 }, 0, 4);  // TTL
-        ms.Write(new byte[] { 0, 8 }, 0, 2);          // rdlength
+        ms.Write(new byte[] { 0, (byte)DnsNameLength(hostname + "._internetmouse._tcp.local") }, 0, 2); // rdlength
 
-        WriteDnsName(ms, hostname + "._internetmouse._tcp.local");
+        WriteDnsName(ms, hostname + "._internetmouse._tcp.local"); // PTR rdata: the instance
+        WriteDnsName(ms, hostname + "._internetmouse._tcp.local"); // SRV owner: the same instance
         ms.Write(new byte[] { 0, 0x21, 0, 1 }, 0, 4); // SRV
         ms.Write(new byte[] { 0, 0, 0, 120 }, 0, 4);
 
         // Minimal SRV rdata: priority 0, weight 0, port, target
-        ms.Write(new byte[] { 0, 0x0A }, 0, 2);
+        ms.Write(new byte[] { 0, (byte)(6 + DnsNameLength(hostname)) }, 0, 2);
         ms.Write(new byte[4], 0, 4); // priority+weight
         ms.WriteByte((byte)(_port >> 8));
         ms.WriteByte((byte)_port);
@@ -103,6 +104,8 @@ public sealed class MdnsAdvertiser : IDisposable
 
         return ms.ToArray();
     }
+
+    private static int DnsNameLength(string name) => Encoding.UTF8.GetByteCount(name) + 2;
 
     private static void WriteDnsName(MemoryStream ms, string name)
     {

@@ -358,7 +358,7 @@ public sealed class VpsRelayService : IAsyncDisposable
             case "SESSION_REQUEST":
                 // Phone requests a session. Server always sends `fromDeviceId` for
                 // SESSION_REQUEST; keep `targetDeviceId` as a legacy fallback.
-                var fromId = payload.GetProperty("fromDeviceId").GetString()
+                var fromId = (payload.TryGetProperty("fromDeviceId", out var fromIdEl) ? fromIdEl.GetString() : null)
                     ?? payload.GetProperty("targetDeviceId").GetString();
                 if (fromId == null)
                 {

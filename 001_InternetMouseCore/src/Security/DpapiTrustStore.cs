@@ -26,7 +26,8 @@ public sealed class DpapiTrustStore
         _storePath = storePath ?? Path.Combine(dir, "trusted_devices.dat");
     }
 
-    public IReadOnlyList<TrustedDevice> LoadAll()
+    /// <param name="throwOnError">Set by the changes that save the list, so an unreadable store is not overwritten.</param>
+    public IReadOnlyList<TrustedDevice> LoadAll(bool throwOnError = false)
     {
         if (!File.Exists(_storePath)) return [];
         try
@@ -35,7 +36,7 @@ public sealed class DpapiTrustStore
             var decrypted = ProtectedData.Unprotect(encrypted, null, DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<List<TrustedDevice>>(decrypted) ?? [];
         }
-        catch { return []; }
+        catch when (!throwOnError) { return []; }
     }
 
     public void SaveAll(IEnumerable<TrustedDevice> devices)
@@ -47,7 +48,7 @@ public sealed class DpapiTrustStore
 
     public void AddDevice(TrustedDevice device)
     {
-        var list = LoadAll().ToList();
+        var list = LoadAll(throwOnError: true).ToList();
         list.RemoveAll(d => d.DeviceId == device.DeviceId);
         list.Add(device);
         SaveAll(list);
@@ -55,7 +56,7 @@ public sealed class DpapiTrustStore
 
     public void RemoveDevice(string deviceId)
     {
-        var list = LoadAll().Where(d => d.DeviceId != deviceId).ToList();
+        var list = LoadAll(throwOnError: true).Where(d => d.DeviceId != deviceId).ToList();
         SaveAll(list);
     }
 
@@ -63,7 +64,7 @@ public sealed class DpapiTrustStore
 
     public void TouchLastConnected(string deviceId, string? displayName = null)
     {
-        var list = LoadAll().ToList();
+        var list = LoadAll(throwOnError: true).ToList();
         var idx = list.FindIndex(d => d.DeviceId == deviceId);
         if (idx < 0) return;
         var existing = list[idx];
@@ -82,7 +83,7 @@ public sealed class DpapiTrustStore
     public int RemoveInactive(TimeSpan olderThan)
     {
         var cutoff = DateTime.UtcNow - olderThan;
-        var list = LoadAll().ToList();
+        var list = LoadAll(throwOnError: true).ToList();
         var before = list.Count;
         list.RemoveAll(d => (d.LastConnectedAt ?? d.PairedAt) < cutoff);
         SaveAll(list);

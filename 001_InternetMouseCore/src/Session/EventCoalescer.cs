@@ -46,8 +46,8 @@ public sealed class EventCoalescer
 
     private void ScheduleFlush()
     {
-        _flushTimer?.Dispose();
-        _flushTimer = new Timer(_ => { lock (_lock) { FlushAccumulatedMove(); DequeueReady(); } },
+        if (_flushTimer is not null) return; // a pending flush stands, so steady moves still go out each window
+        _flushTimer = new Timer(_ => { lock (_lock) { _flushTimer?.Dispose(); _flushTimer = null; FlushAccumulatedMove(); DequeueReady(); } },
             null, _windowMs, Timeout.Infinite);
     }
 

@@ -63,6 +63,9 @@ public sealed class SessionManager
             if (ProtocolCodec.Decode(respData) is not SessionResponseMessage response)
                 return false;
             if (response.ProtocolVersion != 1) return false;
+            // The fingerprint must be the one of the key the session is derived from.
+            if (!string.Equals(DeviceIdentity.ComputeFingerprint(response.PublicKey), response.Fingerprint,
+                    StringComparison.OrdinalIgnoreCase)) return false;
 
             var knownDevice = _trustStore.FindByFingerprint(response.Fingerprint);
             if (knownDevice is null)
@@ -120,7 +123,7 @@ public sealed class SessionManager
         catch (OperationCanceledException) { }
         catch (System.Net.WebSockets.WebSocketException) { }
         catch (ObjectDisposedException) { }
-        finally { session.EndSession("connection_closed"); }
+        finally { session.EndSession("connection_closed"); session.Dispose(); }
     }
 
     public void DisconnectActiveSession() => _activeSession?.EndSession("user_disconnect");
