@@ -75,6 +75,7 @@ public sealed class MdnsAdvertiser : IDisposable
     private byte[] BuildSimpleAnnouncement(string hostname, string txtRecord)
     {
         using var ms = new MemoryStream();
+        string instance = hostname + "._internetmouse._tcp.local";
 
         // DNS header (12 bytes): response flags, no question, 3 answers (PTR, SRV, TXT)
         ms.Write(new byte[] { 0, 0, 0x84, 0, 0, 0, 0, 3, 0, 0, 0, 0 }, 0, 12);
@@ -82,10 +83,10 @@ public sealed class MdnsAdvertiser : IDisposable
         WriteDnsName(ms, ServiceType);
         ms.Write(new byte[] { 0, 0x0C, 0, 1 }, 0, 4); // PTR, IN
         ms.Write(new byte[] { 0, 0, 0, 120 }, 0, 4);  // TTL
-        ms.Write(new byte[] { 0, (byte)DnsNameLength(hostname + "._internetmouse._tcp.local") }, 0, 2); // rdlength
+        ms.Write(new byte[] { 0, (byte)DnsNameLength(instance) }, 0, 2); // rdlength
 
-        WriteDnsName(ms, hostname + "._internetmouse._tcp.local"); // PTR rdata: the instance
-        WriteDnsName(ms, hostname + "._internetmouse._tcp.local"); // SRV owner: the same instance
+        WriteDnsName(ms, instance); // PTR rdata: the instance
+        WriteDnsName(ms, instance); // SRV owner: the same instance
         ms.Write(new byte[] { 0, 0x21, 0, 1 }, 0, 4); // SRV
         ms.Write(new byte[] { 0, 0, 0, 120 }, 0, 4);
 
@@ -98,7 +99,7 @@ public sealed class MdnsAdvertiser : IDisposable
 
         // TXT record: device id, fingerprint, protocol version and port
         byte[] txt = Encoding.UTF8.GetBytes(txtRecord);
-        WriteDnsName(ms, hostname + "._internetmouse._tcp.local");
+        WriteDnsName(ms, instance);
         ms.Write(new byte[] { 0, 0x10, 0, 1, 0, 0, 0, 120, 0, (byte)(txt.Length + 1), (byte)txt.Length }, 0, 11);
         ms.Write(txt, 0, txt.Length);
 
