@@ -1,3 +1,4 @@
+using InternetMouse.Protocol;
 using Microsoft.Extensions.Logging;
 using System.Net;
 using System.Net.Sockets;
@@ -61,7 +62,7 @@ public sealed class MdnsAdvertiser : IDisposable
         try
         {
             string hostname = _pcName.Replace(' ', '-') + ".local";
-            string txt = $"id={_deviceId}&fp={_fingerprint}&pv=1&port={_port}";
+            string txt = $"id={_deviceId}&fp={_fingerprint}&pv={ProtocolVersion.Current}&port={_port}";
             byte[] packet = BuildSimpleAnnouncement(hostname, txt);
             _udp.Send(packet, packet.Length, _target);
         }
@@ -75,7 +76,7 @@ public sealed class MdnsAdvertiser : IDisposable
     private byte[] BuildSimpleAnnouncement(string hostname, string txtRecord)
     {
         using var ms = new MemoryStream();
-        string instance = hostname + "._internetmouse._tcp.local";
+        string instance = hostname + "." + ServiceType;
 
         // DNS header (12 bytes): response flags, no question, 3 answers (PTR, SRV, TXT)
         ms.Write(new byte[] { 0, 0, 0x84, 0, 0, 0, 0, 3, 0, 0, 0, 0 }, 0, 12);

@@ -74,7 +74,7 @@ public sealed class VpsRelayService : IAsyncDisposable
     /// Relay binary frame: [opcode=1][36-byte deviceId][data]
     private const byte RelayOpcode = 1;
     private const int DeviceIdLen = 36;
-    private const int RelayHeaderLen = 1 + 36; // opcode + deviceId
+    private const int RelayHeaderLen = 1 + DeviceIdLen; // opcode + deviceId
 
     /// Timeout for WebRTC negotiation before falling back to relay.
     private const int WebRtcNegotiationTimeoutSeconds = 15;

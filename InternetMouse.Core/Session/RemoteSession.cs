@@ -155,7 +155,7 @@ public sealed class RemoteSession : IDisposable
         var accept = ProtocolCodec.Encode(new SessionAcceptMessage(
             SequenceNumber: 1,
             TimestampMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            WindowsAppVersion: "1.0.0-phase1",
+            WindowsAppVersion: ProtocolVersion.AppVersion,
             PcName: Environment.MachineName));
         var enc = _cryptoSession.Encrypt(MessageType.SessionAccept, accept);
         await _channel.SendAsync(enc, ct);

@@ -44,7 +44,7 @@ public sealed class SessionManager
         var challenge = new SessionChallengeMessage(
             0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             _identity.DeviceId, _identity.PublicKeyBytes,
-            _identity.Fingerprint, 1, nonce);
+            _identity.Fingerprint, ProtocolVersion.Current, nonce);
 
         var handshakeCts = handshakeTimeout.HasValue
             ? CancellationTokenSource.CreateLinkedTokenSource(ct)
@@ -62,7 +62,7 @@ public sealed class SessionManager
 
             if (ProtocolCodec.Decode(respData) is not SessionResponseMessage response)
                 return false;
-            if (response.ProtocolVersion != 1) return false;
+            if (response.ProtocolVersion != ProtocolVersion.Current) return false;
             // The fingerprint must be the one of the key the session is derived from.
             if (!string.Equals(DeviceIdentity.ComputeFingerprint(response.PublicKey), response.Fingerprint,
                     StringComparison.OrdinalIgnoreCase)) return false;
