@@ -151,11 +151,11 @@ public sealed class LocalWebSocketServer : IAsyncDisposable
     /// </summary>
     private static async Task<bool> PerformWebSocketHandshakeAsync(NetworkStream stream, CancellationToken ct)
     {
-        byte[] ms = await ReadHttpHeadersAsync(stream, ct);
-        if (ms.Length == 0)
+        byte[] headerBytes = await ReadHttpHeadersAsync(stream, ct);
+        if (headerBytes.Length == 0)
             return false;
 
-        string request = Encoding.ASCII.GetString(ms);
+        string request = Encoding.ASCII.GetString(headerBytes);
         string[] lines = request.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
 
         if (lines.Length == 0 || !lines[0].StartsWith("GET ", StringComparison.Ordinal))

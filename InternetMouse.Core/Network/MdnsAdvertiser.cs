@@ -113,9 +113,9 @@ public sealed class MdnsAdvertiser : IDisposable
     {
         foreach (string label in name.Split('.'))
         {
-            byte[] lb = Encoding.UTF8.GetBytes(label);
-            ms.WriteByte((byte)lb.Length);
-            ms.Write(lb, 0, lb.Length);
+            byte[] labelBytes = Encoding.UTF8.GetBytes(label);
+            ms.WriteByte((byte)labelBytes.Length);
+            ms.Write(labelBytes, 0, labelBytes.Length);
         }
 
         ms.WriteByte(0);

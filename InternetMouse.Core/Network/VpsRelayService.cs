@@ -415,8 +415,7 @@ public sealed class VpsRelayService : IAsyncDisposable
                 }
 
                 _sessionManager.DisconnectActiveSession();
-                var closedBridge = _activeBridge;
-                closedBridge?.Close();
+                _activeBridge?.Close();
                 break;
 
             case "PAIRING_COMPLETED":
