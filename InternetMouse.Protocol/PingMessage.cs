@@ -3,7 +3,7 @@ using MessagePack;
 namespace InternetMouse.Protocol;
 
 /// <summary>
-/// Latency probe sent by the viewer (G3). The host must echo it back as a
+/// Latency probe sent by the viewer. The host must echo it back as a
 /// <see cref="PongMessage"/> with the same <see cref="PingId"/>.
 /// </summary>
 [MessagePackObject]

@@ -5,7 +5,7 @@ namespace InternetMouse.Protocol;
 /// <summary>
 /// The host's echo of a <see cref="PingMessage"/>, carrying its own clock so the
 /// viewer can both measure RTT and estimate the time offset between the two
-/// machines (G3).
+/// machines.
 /// </summary>
 [MessagePackObject]
 public sealed record PongMessage(
